@@ -44,7 +44,7 @@ static class CyvaLioUpdater
  const string PublicKey = "<RSAKeyValue><Modulus>nnbdYBhajNalmqCAdaEVw10unxjNIK3ogihJZbcik9t61iGsIbCliM8iMbujSCByfZHTpATueVTN+HPZPxMl9AYlbGiEurGXsC+WT+ZkLmnrXKvypqtzklOp6tWzPP8lQ6wGApMNzqWXjPr+U43OJWnztURb7gnIpxhxbz92M+y56/uIwElqr1jJtRd2QqicDHeut5l0GyrMwDvAPU3wGDJElg9s8Hlp0ihSeXS7lmqFZ7oSQb9oeawh6xuLJjaPKe/3bskIUonOeisBKyLaVXr+7vLAJNh69NkVc2hwqPsVLjQAAz271UOScBxl7bnwSuoF8mro9YsrcFWr/pI06kWY1NYUQpN0apSepXU+ey6W26RVz6meH3lls9az6FfjFiLHmUDKPar2rBxL0X8Wlo+Zn64MAXqFczrxW/X/jt9n49wCmD5EZNybeJdxmioa5nT+zVyVTBNS2ouxSKSgxUJZNPypMuu8yIyEfMo77vylUTy7SCsOBmdwLX79vNIN</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
  const int Chunk = 1024 * 1024;
  static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 262144 };
- static string root, client, runtime;
+ internal static string root, client, runtime;
  static Action<string,int> status = delegate { };
  static string Hash(byte[] data) { using (var sha=new SHA256Managed()) return Hex(sha.ComputeHash(data)); }
  static string Hex(byte[] data) { return BitConverter.ToString(data).Replace("-",""  ).ToLowerInvariant(); }
@@ -166,7 +166,7 @@ static class CyvaLioUpdater
  { foreach(var line in inventory.Split(new[]{'\n'},StringSplitOptions.RemoveEmptyEntries)) { var entry=line.TrimEnd('\r').Split('\t'); if(entry.Length!=2 || !Digest(entry[0])) throw new IOException("Invalid runtime inventory.");
   var file=Child(directory,entry[1]);
   if(!File.Exists(file)||FileHash(file)!=entry[0]) throw new IOException("Runtime file needs repair."); } }
- static string Runtime(string zip,Artifact artifact) { var target=Local("runtime-"+artifact.sha256); string inventory;
+ internal static string Runtime(string zip,Artifact artifact) { var target=Local("runtime-"+artifact.sha256); string inventory;
   using(var archive=ZipFile.OpenRead(zip)) { var inventoryEntry=archive.GetEntry("runtime.inventory"); if(inventoryEntry==null || inventoryEntry.Length>256*1024) throw new IOException("Missing runtime inventory."); using(var reader=new StreamReader(inventoryEntry.Open(),Encoding.UTF8)) inventory=reader.ReadToEnd();
    // An existing runtime folder is reused when it passes the inventory; any mismatch falls through
    // to a fresh extraction.
@@ -186,7 +186,7 @@ static class CyvaLioUpdater
  /// These variables could inject options or class paths into the JVM, so startup stops if any is
  /// set.
  /// </summary>
- static Process Game(bool repair) { foreach(var name in new[]{"JAVA_TOOL_OPTIONS","_JAVA_OPTIONS","JDK_JAVA_OPTIONS","CLASSPATH"}) if(!string.IsNullOrEmpty(Environment.GetEnvironmentVariable(name))) throw new IOException("Unexpected Java startup setting: "+name);
+ internal static Process Game(bool repair) { foreach(var name in new[]{"JAVA_TOOL_OPTIONS","_JAVA_OPTIONS","JDK_JAVA_OPTIONS","CLASSPATH"}) if(!string.IsNullOrEmpty(Environment.GetEnvironmentVariable(name))) throw new IOException("Unexpected Java startup setting: "+name);
    var info=new ProcessStartInfo(Path.Combine(runtime,"bin","javaw.exe")); info.UseShellExecute=false; info.CreateNoWindow=true; info.Arguments="-Xmx768m -jar \""+client+"\""+(repair?" --repair":""); info.WorkingDirectory=root; info.RedirectStandardOutput=true; info.RedirectStandardError=true;
    string output=Local("client-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff")+".log");
    var writer=new StreamWriter(output){AutoFlush=true}; object gate=new object();
