@@ -105,7 +105,7 @@ public sealed class LauncherTests : IDisposable
     public void RuntimeUnpacksStoredAndDeflatedMembers()
     {
         var target = UnpackRuntime();
-        Assert.Equal(Path.Combine(root, "runtime-" + FileHash(Path.Combine(temp, "runtime.zip"))), target);
+        Assert.Equal(Path.Combine(root, "runtime-" + Hash(File.ReadAllBytes(Path.Combine(temp, "runtime.zip")))), target);
         Assert.Equal(File.ReadAllBytes(Javaw), File.ReadAllBytes(Path.Combine(target, "bin", "javaw.exe")));
         Assert.Equal("license", File.ReadAllText(Path.Combine(target, "lib", "license.txt")));
     }
@@ -172,7 +172,6 @@ public sealed class LauncherTests : IDisposable
 
     static byte[] Bytes(int length, int seed) { var data = new byte[length]; new Random(seed).NextBytes(data); return data; }
     static string Hash(byte[] data) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant(); }
-    static string FileHash(string path) { return Hash(File.ReadAllBytes(path)); }
 
     static Artifact Describe(byte[] content)
     {
