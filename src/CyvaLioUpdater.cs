@@ -192,7 +192,7 @@ static class CyvaLioUpdater
    var writer=new StreamWriter(output){AutoFlush=true}; object gate=new object();
    // Output and error lines arrive on separate threads; the lock keeps them from interleaving
    // inside the shared log writer.
-   var process=new Process{StartInfo=info}; process.OutputDataReceived+=(s,e)=>{if(e.Data!=null) lock(gate) writer.WriteLine(e.Data);}; process.ErrorDataReceived+=(s,e)=>{if(e.Data!=null) lock(gate) writer.WriteLine(e.Data);}; process.Start(); process.BeginOutputReadLine(); process.BeginErrorReadLine(); process.Exited+=(s,e)=>{lock(gate) writer.Flush();}; process.EnableRaisingEvents=true; return process; }
+   var process=new Process{StartInfo=info}; process.OutputDataReceived+=(s,e)=>{if(e.Data!=null) lock(gate) writer.WriteLine(e.Data);}; process.ErrorDataReceived+=(s,e)=>{if(e.Data!=null) lock(gate) writer.WriteLine(e.Data);}; process.Start(); process.BeginOutputReadLine(); process.BeginErrorReadLine(); process.Exited+=(s,e)=>{lock(gate) if(writer.BaseStream!=null) writer.Flush();}; process.Disposed+=(s,e)=>{lock(gate) writer.Dispose();}; process.EnableRaisingEvents=true; return process; }
  static void Prepare()
  { status("Checking for client and cache updates...",0);
    var text=Latest(); var latest=Verify(text); var installed=Local("installed.json");

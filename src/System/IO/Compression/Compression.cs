@@ -110,9 +110,15 @@ namespace System.IO.Compression
             // CreateNew fails if the target already exists, so no existing file is overwritten.
             using (Stream input = Open()) using (FileStream output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                input.CopyTo(output);
-                // Output shorter than the declared size means the member was cut short.
-                if (output.Length != Length) throw new IOException("Truncated ZIP member.");
+                try
+                {
+                    input.CopyTo(output);
+                    // Output shorter than the declared size means the member was cut short.
+                    if (output.Length != Length) throw new IOException("Truncated ZIP member.");
+                }
+                // The partly written file is removed, so a later extraction to the same path can
+                // create it again.
+                catch { output.Dispose(); File.Delete(path); throw; }
             }
         }
     }
