@@ -25,14 +25,18 @@ internal sealed class VerifiedTlsClient : DefaultTlsClient
     /// Only the four listed suites are offered; a server that supports none of them fails the
     /// handshake.
     /// </summary>
-    public override int[] GetCipherSuites() { return new int[] { 0xC02B, 0xC02F, 0xC02C, 0xC030 }; }
+    public override int[] GetCipherSuites()
+    {
+        return new int[] { CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_128_GCM_SHA256, CipherSuite.TLS_ECDHE_RSA_WITH_AES_128_GCM_SHA256,
+            CipherSuite.TLS_ECDHE_ECDSA_WITH_AES_256_GCM_SHA384, CipherSuite.TLS_ECDHE_RSA_WITH_AES_256_GCM_SHA384 };
+    }
     public override IDictionary GetClientExtensions()
     {
         var extensions = base.GetClientExtensions() ?? new Hashtable();
         // The host name goes out as SNI so servers sharing an address can present the matching
         // certificate.
         TlsExtensionsUtilities.AddServerNameExtension(extensions, new ServerNameList(
-            new ArrayList { new ServerName((byte)0, host) }));
+            new ArrayList { new ServerName(NameType.host_name, host) }));
         return extensions;
     }
     public override TlsAuthentication GetAuthentication()
@@ -62,7 +66,7 @@ internal sealed class VerifiedAuthentication : TlsAuthentication
             var alternativeNames = leaf.GetSubjectAlternativeNames();
             if (alternativeNames != null)
                 foreach (IList entry in alternativeNames)
-                    if ((int)entry[0] == 2) { names = true; if (Matches((string)entry[1], host)) dns = true; }
+                    if ((int)entry[0] == GeneralName.DnsName) { names = true; if (Matches((string)entry[1], host)) dns = true; }
             if (!names)
                 foreach (object name in leaf.SubjectDN.GetValueList(X509Name.CN))
                     if (Matches((string)name, host)) dns = true;
@@ -70,7 +74,7 @@ internal sealed class VerifiedAuthentication : TlsAuthentication
             IList usages = leaf.GetExtendedKeyUsage();
             // With no extended key usage extension the leaf is accepted; otherwise it must list
             // server authentication or any-purpose.
-            if (usages != null && !usages.Contains("1.3.6.1.5.5.7.3.1") && !usages.Contains("2.5.29.37.0"))
+            if (usages != null && !usages.Contains(KeyPurposeID.IdKPServerAuth.Id) && !usages.Contains(KeyPurposeID.AnyExtendedKeyUsage.Id))
                 throw new IOException("Certificate does not permit TLS server authentication.");
 
             HashSet anchors = new HashSet();
