@@ -62,15 +62,15 @@ internal sealed class VerifiedAuthentication : TlsAuthentication
             // indexing.
             if (chain.Count == 0) throw new IOException("Missing server certificate.");
             X509Certificate leaf = (X509Certificate)chain[0];
-            bool dns = false, names = false;
+            bool matched = false, hasDnsNames = false;
             var alternativeNames = leaf.GetSubjectAlternativeNames();
             if (alternativeNames != null)
                 foreach (IList entry in alternativeNames)
-                    if ((int)entry[0] == GeneralName.DnsName) { names = true; if (Matches((string)entry[1], host)) dns = true; }
-            if (!names)
+                    if ((int)entry[0] == GeneralName.DnsName) { hasDnsNames = true; if (Matches((string)entry[1], host)) matched = true; }
+            if (!hasDnsNames)
                 foreach (object name in leaf.SubjectDN.GetValueList(X509Name.CN))
-                    if (Matches((string)name, host)) dns = true;
-            if (!dns) throw new IOException("HTTPS certificate hostname mismatch.");
+                    if (Matches((string)name, host)) matched = true;
+            if (!matched) throw new IOException("HTTPS certificate hostname mismatch.");
             IList usages = leaf.GetExtendedKeyUsage();
             // With no extended key usage extension the leaf is accepted; otherwise it must list
             // server authentication or any-purpose.
