@@ -306,10 +306,10 @@ sealed class LegacyRequest
    if(!connected.AsyncWaitHandle.WaitOne(15000)) throw new IOException("Connection timed out.");
    client.EndConnect(connected); connected.AsyncWaitHandle.Close();
    client.ReceiveTimeout=20000; client.SendTimeout=20000;
-   using(var base_stream=client.GetStream())
+   using(var network=client.GetStream())
    {
-    base_stream.ReadTimeout=20000; base_stream.WriteTimeout=20000;
-    var tls=new Org.BouncyCastle.Crypto.Tls.TlsClientProtocol(base_stream,new Org.BouncyCastle.Security.SecureRandom());
+    network.ReadTimeout=20000; network.WriteTimeout=20000;
+    var tls=new TlsClientProtocol(network,new SecureRandom());
     tls.Connect(new VerifiedTlsClient(uri.Host));
     using(var stream=tls.Stream)
     {
