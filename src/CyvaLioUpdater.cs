@@ -93,8 +93,7 @@ static class CyvaLioUpdater
    File.Copy(installed,cachedFile,true);
    return cachedFile;
   }
-  var partialName=a.sha256+extension+".part";
-  var partial=Local(partialName);
+  var partial=Local(a.sha256+extension+".part");
   using(var output=new FileStream(partial,FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None))
   {
    // A longer leftover partial file is cut to the artifact size so later block reads and the final
@@ -188,8 +187,7 @@ static class CyvaLioUpdater
  /// </summary>
  internal static Process Game(bool repair) { foreach(var name in new[]{"JAVA_TOOL_OPTIONS","_JAVA_OPTIONS","JDK_JAVA_OPTIONS","CLASSPATH"}) if(!string.IsNullOrEmpty(Environment.GetEnvironmentVariable(name))) throw new IOException("Unexpected Java startup setting: "+name);
    var info=new ProcessStartInfo(Path.Combine(runtime,"bin","javaw.exe")); info.UseShellExecute=false; info.CreateNoWindow=true; info.Arguments="-Xmx768m -jar \""+client+"\""+(repair?" --repair":""); info.WorkingDirectory=root; info.RedirectStandardOutput=true; info.RedirectStandardError=true;
-   string output=Local("client-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff")+".log");
-   var writer=new StreamWriter(output){AutoFlush=true}; object gate=new object();
+   var writer=new StreamWriter(Local("client-"+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff")+".log")){AutoFlush=true}; object gate=new object();
    // Output and error lines arrive on separate threads; the lock keeps them from interleaving
    // inside the shared log writer.
    var process=new Process{StartInfo=info}; process.OutputDataReceived+=(s,e)=>{if(e.Data!=null) lock(gate) writer.WriteLine(e.Data);}; process.ErrorDataReceived+=(s,e)=>{if(e.Data!=null) lock(gate) writer.WriteLine(e.Data);}; process.Start(); process.BeginOutputReadLine(); process.BeginErrorReadLine(); process.Exited+=(s,e)=>{lock(gate) if(writer.BaseStream!=null) writer.Flush();}; process.Disposed+=(s,e)=>{lock(gate) writer.Dispose();}; process.EnableRaisingEvents=true; return process; }
@@ -198,7 +196,7 @@ static class CyvaLioUpdater
    var text=Latest(); var latest=Verify(text); var installed=Local("installed.json");
    // A stored release with a higher sequence, or the same sequence with any differing digest,
    // cache or version, is refused, so an older signed list cannot be replayed.
-   if(File.Exists(installed)) { var current=File.ReadAllText(installed); var old=Verify(current); if(latest.sequence<old.sequence || (latest.sequence==old.sequence && (latest.client.sha256!=old.client.sha256 || latest.runtime.sha256!=old.runtime.sha256 || RuntimeDigest(latest.runtime_x86)!=RuntimeDigest(old.runtime_x86) || RuntimeDigest(latest.runtime_xp)!=RuntimeDigest(old.runtime_xp) || latest.cache!=old.cache || latest.version!=old.version))) throw new IOException("The update server returned an older or conflicting release."); }
+   if(File.Exists(installed)) { var old=Verify(File.ReadAllText(installed)); if(latest.sequence<old.sequence || (latest.sequence==old.sequence && (latest.client.sha256!=old.client.sha256 || latest.runtime.sha256!=old.runtime.sha256 || RuntimeDigest(latest.runtime_x86)!=RuntimeDigest(old.runtime_x86) || RuntimeDigest(latest.runtime_xp)!=RuntimeDigest(old.runtime_xp) || latest.cache!=old.cache || latest.version!=old.version))) throw new IOException("The update server returned an older or conflicting release."); }
    client=Download(latest.client,".jar","Downloading client (saved progress resumes)...");
   Artifact selectedRuntime=SelectRuntime(latest,Environment.Is64BitOperatingSystem);
   string runtimeName=Environment.OSVersion.Version.Major<6?"XP-compatible 32-bit":(Environment.Is64BitOperatingSystem?"64-bit":"32-bit");
