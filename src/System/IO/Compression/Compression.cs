@@ -79,8 +79,8 @@ namespace System.IO.Compression
         private readonly int method;
         public readonly string FullName;
         public readonly long Length;
-        internal ZipArchiveEntry(ZipArchive a, string n, long s, long c, long o, int m)
-        { owner = a; FullName = n; Length = s; compressed = c; offset = o; method = m; }
+        internal ZipArchiveEntry(ZipArchive archive, string name, long length, long compressedLength, long headerOffset, int compressionMethod)
+        { owner = archive; FullName = name; Length = length; compressed = compressedLength; offset = headerOffset; method = compressionMethod; }
         /// <summary>
         /// Each call opens its own file handle, which the returned stream owns.
         /// </summary>
